@@ -1,0 +1,85 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+
+namespace EcoChangeStart
+{
+    class PlaceholderTextBox : TextBox
+    {
+        private PlaceholderAdorner MyAdoner;
+
+        public static readonly DependencyProperty PlaceholderProperty =
+        DependencyProperty.Register("Placeholder", typeof(string), typeof(PlaceholderTextBox), new UIPropertyMetadata("", (d, e) => (d as PlaceholderTextBox).OnPlaceholderPropertyChanged(e)));
+
+        public string Placeholder
+        {
+            get
+            {
+                return (string)GetValue(PlaceholderProperty);
+            }
+            set
+            {
+                SetValue(PlaceholderProperty, value);
+            }
+
+        }
+
+        protected override void OnInitialized(System.EventArgs e)
+        {
+            base.OnInitialized(e);
+            this.Loaded += InitializeAdorner;
+        }
+
+        private void InitializeAdorner(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var layer = AdornerLayer.GetAdornerLayer(this);
+
+                MyAdoner = new PlaceholderAdorner(this);
+                MyAdoner.SetPlaceholderText(Placeholder);
+
+                if (layer != null)
+                {
+
+                    layer.Add(MyAdoner);
+                    if (string.IsNullOrEmpty(Text))
+                    {
+                        MyAdoner.Visibility = Visibility.Visible;
+                    }
+                    else
+                    {
+                        MyAdoner.Visibility = Visibility.Hidden;
+                    }
+                }
+            }
+            catch (System.Exception)
+            {
+                //Rarely is not added
+            }
+        }
+
+        protected override void OnTextChanged(TextChangedEventArgs e)
+        {
+            if (MyAdoner != null)
+            {
+                if (string.IsNullOrEmpty(Text))
+                {
+                    MyAdoner.Visibility = Visibility.Visible;
+                }
+                else
+                {
+                    MyAdoner.Visibility = Visibility.Hidden;
+                }
+            }
+        }
+
+        protected void OnPlaceholderPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            if (MyAdoner != null)
+            {
+                MyAdoner.SetPlaceholderText(e.NewValue.ToString());
+            }
+        }
+    }
+}

@@ -86,12 +86,7 @@ namespace EcoChangeStart
                     string jreLastModifiedBACKUP = param.JreLastModified;
 
                     // window show
-                    var window = new MakeParamFileWindow(stCurrentDir)
-                    {
-                        WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen,
-                        Title = "EcoChange version : " + EcoChange.ProgramConst.VERSION
-                    };
-                    window.ShowDialog();
+                    ShowParamFileWindow(stCurrentDir);
 
                     param = EcoChange.EcoChangeParamManager.ReadParam(stParamFilePath);
                     param.JreLastModified = jreLastModifiedBACKUP;
@@ -170,7 +165,7 @@ namespace EcoChangeStart
                 {
                     Trace.WriteLine(commandStr + " " + logArg);
                     Console.WriteLine("Starting EcoChange.");
-                    Process.Start(commandStr, commandArg);
+                    Process.Start(param.JavaPath, commandArg);
                 }
                 catch (Exception e)
                 {
@@ -192,6 +187,20 @@ namespace EcoChangeStart
             }
 
             Environment.Exit(0);
+        }
+
+        /// <summary>
+        /// Show the settings window. Kept apart from Main so that Main runs where WPF is missing.
+        /// </summary>
+        /// <param name="stCurrentDir"></param>
+        private static void ShowParamFileWindow(string stCurrentDir)
+        {
+            var window = new MakeParamFileWindow(stCurrentDir)
+            {
+                WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen,
+                Title = "EcoChange version : " + EcoChange.ProgramConst.VERSION
+            };
+            window.ShowDialog();
         }
 
         /// <summary>

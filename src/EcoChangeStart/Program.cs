@@ -169,7 +169,7 @@ namespace EcoChangeStart
                 }
                 catch (Exception e)
                 {
-                    Trace.WriteLine("An error occurred during command execution.。\n\n{0}\n", commandStr + " " + logArg);
+                    Trace.WriteLine(string.Format("An error occurred during command execution.。\n\n{0}\n", commandStr + " " + logArg));
                     Trace.WriteLine(e.Message + " \nException caught.");
                     Console.WriteLine("An error occurred during command execution.。\n\n{0}\n", commandStr + " " + logArg);
                     Console.WriteLine("{0} \nException caught.", e.Message);

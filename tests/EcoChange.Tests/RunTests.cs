@@ -18,13 +18,18 @@ namespace EcoChange.Tests
         }
 
         [Fact]
-        public void NoCodeBaseEndsWithTheUrlError()
+        public void NoCodeBaseEndsWithTheUrlErrorInANewLog()
         {
             string output;
-            int exitCode = Launcher.Run(Launcher.NewHome(new EcoChangeParam { CodeBase = "" }), out output);
+            string home = Launcher.NewHome(new EcoChangeParam { CodeBase = "" });
+            string log = Path.Combine(home, "EcoChange", "EcoChangeStart.log");
+            File.WriteAllText(log, "the last start");
+
+            int exitCode = Launcher.Run(home, out output);
 
             Assert.Equal(255, exitCode);
             Assert.Contains(Text("URL_ERROR"), output);
+            Assert.Equal(Text("URL_ERROR"), File.ReadAllText(log).Trim());
         }
 
         [Fact]

@@ -22,6 +22,7 @@ namespace EcoChangeStart
         static long unixTimeMilliseconds = 0;
         static bool completeDownload = false;
         static bool viewDownloadState = false;
+        static Exception downloadError = null;
         static string preMessage = "";
 
         [STAThread]
@@ -281,17 +282,22 @@ namespace EcoChangeStart
         {
             viewDownloadState = false;
             completeDownload = false;
+            downloadError = null;
             unixTimeMilliseconds = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
 
         /// <summary>
-        /// Waiting until the download is complete
+        /// Waiting until the download is complete, then throw its error if it failed
         /// </summary>
         private static void waitDownload()
         {
             while (!completeDownload)
             {
                 System.Threading.Thread.Sleep(500);
+            }
+            if (null != downloadError)
+            {
+                throw downloadError;
             }
         }
 
@@ -333,11 +339,17 @@ namespace EcoChangeStart
             if (!completeDownload)
             {
                 System.Threading.Thread.Sleep(100);
-                if (!completeDownload && viewDownloadState)
+                if (!completeDownload && viewDownloadState && null == e.Error)
                 {
                     Console.SetCursorPosition(0, Console.CursorTop);
                     Console.WriteLine(@"{0}    downloaded {1} of {2} bytes. 100 % complete...",
                         preMessage, totalbyte, totalbyte);
+                }
+                downloadError = e.Error;
+                if (null != e.Error && e.UserState is string)
+                {
+                    // Remove what the failed download left, so that the next start downloads it again
+                    File.Delete((string)e.UserState);
                 }
                 completeDownload = true;
             }
@@ -575,7 +587,7 @@ namespace EcoChangeStart
 
                 Console.WriteLine("[" + string.Format("{0, 5}", (i) + "/" + downloadList.Count) + "]  " + str);
                 preDownload();
-                wc1.DownloadFileAsync(new Uri(param.CodeBase + srcList[i - 1]), destList[i - 1]);
+                wc1.DownloadFileAsync(new Uri(param.CodeBase + srcList[i - 1]), destList[i - 1], destList[i - 1]);
                 waitDownload();
                 // If file size is set, check it.
                 long checkFileSize = fileSizeList[i - 1];
@@ -585,7 +597,7 @@ namespace EcoChangeStart
                     if (!fileinfo.Exists || !(checkFileSize == fileinfo.Length))
                     {
                         WarnPause("   File validation failed. [Download file size is "
-                            + (fileinfo.Length) + " bytes, but " + checkFileSize + " bytes are required.]");
+                            + (fileinfo.Exists ? fileinfo.Length : 0) + " bytes, but " + checkFileSize + " bytes are required.]");
                     }
                 }
                 if (!"".Equals(fileHashList[i - 1]))

@@ -65,6 +65,36 @@ namespace EcoChange.Tests
         }
 
         /// <summary>
+        /// An HTTP server on 127.0.0.1 that answers the launcher's list request with the list, and 404 to every other.
+        /// </summary>
+        public static HttpListener ServeList(string list, out string codeBase)
+        {
+            int port = FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                byte[] body = Encoding.UTF8.GetBytes(list);
+                while (listener.IsListening)
+                {
+                    var context = listener.GetContext();
+                    if (context.Request.Url.AbsolutePath.EndsWith("/" + ProgramConst.DEFAULT_LIB_ACTION))
+                    {
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                    }
+                    else
+                    {
+                        context.Response.StatusCode = 404;
+                    }
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            codeBase = "http://127.0.0.1:" + port + "/ecochange";
+            return listener;
+        }
+
+        /// <summary>
         /// A new HOME whose EcoChange folder holds the parameter file, written as the program writes it.
         /// The home path is that folder; the Java path is the stand-in unless the test sets another.
         /// </summary>

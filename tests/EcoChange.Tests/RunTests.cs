@@ -1,8 +1,5 @@
 using System.Globalization;
 using System.IO;
-using System.Net;
-using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace EcoChange.Tests
@@ -98,31 +95,48 @@ namespace EcoChange.Tests
         [Fact]
         public void ListedPathThatLeavesLibIsSkipped()
         {
-            int port = Launcher.FreePort();
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            new Thread(() =>
-            {
-                // Every request gets the list; the launcher asks for nothing else.
-                byte[] list = Encoding.UTF8.GetBytes("<ClientLibs><ClientLib><Path>/lib/..\\x.jar</Path>"
-                    + "<LastModified>20990101000000</LastModified></ClientLib></ClientLibs>");
-                while (listener.IsListening)
-                {
-                    var context = listener.GetContext();
-                    context.Response.OutputStream.Write(list, 0, list.Length);
-                    context.Response.Close();
-                }
-            }) { IsBackground = true }.Start();
+            string codeBase;
+            var listener = Launcher.ServeList("<ClientLibs><ClientLib><Path>/lib/..\\x.jar</Path>"
+                + "<LastModified>20990101000000</LastModified></ClientLib></ClientLibs>", out codeBase);
             try
             {
                 string output;
-                string home = Launcher.NewHome(new EcoChangeParam { CodeBase = "http://127.0.0.1:" + port + "/ecochange" });
+                string home = Launcher.NewHome(new EcoChangeParam { CodeBase = codeBase });
 
                 Assert.Equal(0, Launcher.Run(home, out output));
                 Assert.Contains("Skip invalid library path : [/lib/..\\x.jar]", output);
                 Assert.Empty(Directory.GetFiles(Path.Combine(home, "EcoChange", "lib")));
                 Assert.False(File.Exists(Path.Combine(home, "EcoChange", "x.jar")));
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void DownloadThatFailsEndsTheLauncherBeforeTheStart()
+        {
+            string codeBase, output;
+            var listener = Launcher.ServeList("<ClientLibs><ClientLib><Path>/lib/missing.jar</Path>"
+                + "<LastModified>20990101000000</LastModified></ClientLib></ClientLibs>", out codeBase);
+            try
+            {
+                string home = Launcher.NewHome(new EcoChangeParam { CodeBase = codeBase });
+                Assert.Equal(255, Launcher.Run(home, out output));
+                Assert.Contains("(404) Not Found", output);
+                Assert.DoesNotContain("Starting EcoChange.", output);
+                Assert.False(File.Exists(Path.Combine(home, "EcoChange", "lib", "missing.jar")));
+
+                string homePath = Launcher.NewFolder();
+                string javaPath = Path.Combine(homePath, "jre-min", "bin", "javaw");
+                Assert.Equal(255, Launcher.Run(Launcher.NewHome(new EcoChangeParam
+                {
+                    CodeBase = codeBase,
+                    HomePath = homePath,
+                    JavaPath = javaPath
+                }), out output));
+                Assert.Contains(codeBase + "/jre/jre-min.zip:Not Found", output);
             }
             finally
             {

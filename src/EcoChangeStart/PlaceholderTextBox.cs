@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using System.Windows.Media;
 
 namespace EcoChangeStart
 {
@@ -36,6 +37,12 @@ namespace EcoChangeStart
             {
                 var layer = AdornerLayer.GetAdornerLayer(this);
 
+                // Remove the adorner of the last load
+                if (MyAdoner != null)
+                {
+                    (VisualTreeHelper.GetParent(MyAdoner) as AdornerLayer)?.Remove(MyAdoner);
+                }
+
                 MyAdoner = new PlaceholderAdorner(this);
                 MyAdoner.SetPlaceholderText(Placeholder);
 
@@ -61,6 +68,7 @@ namespace EcoChangeStart
 
         protected override void OnTextChanged(TextChangedEventArgs e)
         {
+            base.OnTextChanged(e);
             if (MyAdoner != null)
             {
                 if (string.IsNullOrEmpty(Text))
@@ -78,7 +86,7 @@ namespace EcoChangeStart
         {
             if (MyAdoner != null)
             {
-                MyAdoner.SetPlaceholderText(e.NewValue.ToString());
+                MyAdoner.SetPlaceholderText((string)e.NewValue);
             }
         }
     }

@@ -215,14 +215,14 @@ namespace EcoChangeStart
 					parent.Delete(true);
 				}
 				//アンインストールモードを起動
-				System.Diagnostics.Process.Start("msiexec.exe", "/uninstall {32EC17DE-8F69-4953-893A-A25E4DB6DB89}");
+				System.Diagnostics.Process.Start("msiexec.exe", "/uninstall " + ProgramConst.PRODUCT_CODE);
 				System.Environment.Exit(0);
 			}
 			else if (result == System.Windows.Forms.DialogResult.No)
 			{
 				Console.WriteLine(ResourceManager.get("SELECT_NO"));
 				//アンインストールモードを起動
-				System.Diagnostics.Process.Start("msiexec.exe", "/uninstall {32EC17DE-8F69-4953-893A-A25E4DB6DB89}");
+				System.Diagnostics.Process.Start("msiexec.exe", "/uninstall " + ProgramConst.PRODUCT_CODE);
 				System.Environment.Exit(0);
 			}
 			else if (result == System.Windows.Forms.DialogResult.Cancel)

@@ -18,13 +18,13 @@ namespace EcoChangeStart
 
         protected override System.Windows.Size ArrangeOverride(System.Windows.Size finalSize)
         {
-            var FrameworkElement = AdornedElement as System.Windows.FrameworkElement;
+            var element = AdornedElement as System.Windows.FrameworkElement;
 
             int left = 0;
             int top = 0;
-            double right = FrameworkElement.ActualWidth;
-            double bottom = FrameworkElement.ActualHeight;
-            placeholder.Arrange(new System.Windows.Rect(left, top, right, bottom));
+            double width = element.ActualWidth;
+            double height = element.ActualHeight;
+            placeholder.Arrange(new System.Windows.Rect(left, top, width, height));
             return finalSize;
         }
 

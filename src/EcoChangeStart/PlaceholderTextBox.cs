@@ -7,7 +7,7 @@ namespace EcoChangeStart
 {
     class PlaceholderTextBox : TextBox
     {
-        private PlaceholderAdorner MyAdoner;
+        private PlaceholderAdorner MyAdorner;
 
         public static readonly DependencyProperty PlaceholderProperty =
         DependencyProperty.Register("Placeholder", typeof(string), typeof(PlaceholderTextBox), new UIPropertyMetadata("", (d, e) => (d as PlaceholderTextBox).OnPlaceholderPropertyChanged(e)));
@@ -38,25 +38,25 @@ namespace EcoChangeStart
                 var layer = AdornerLayer.GetAdornerLayer(this);
 
                 // Remove the adorner of the last load
-                if (MyAdoner != null)
+                if (MyAdorner != null)
                 {
-                    (VisualTreeHelper.GetParent(MyAdoner) as AdornerLayer)?.Remove(MyAdoner);
+                    (VisualTreeHelper.GetParent(MyAdorner) as AdornerLayer)?.Remove(MyAdorner);
                 }
 
-                MyAdoner = new PlaceholderAdorner(this);
-                MyAdoner.SetPlaceholderText(Placeholder);
+                MyAdorner = new PlaceholderAdorner(this);
+                MyAdorner.SetPlaceholderText(Placeholder);
 
                 if (layer != null)
                 {
 
-                    layer.Add(MyAdoner);
+                    layer.Add(MyAdorner);
                     if (string.IsNullOrEmpty(Text))
                     {
-                        MyAdoner.Visibility = Visibility.Visible;
+                        MyAdorner.Visibility = Visibility.Visible;
                     }
                     else
                     {
-                        MyAdoner.Visibility = Visibility.Hidden;
+                        MyAdorner.Visibility = Visibility.Hidden;
                     }
                 }
             }
@@ -69,24 +69,24 @@ namespace EcoChangeStart
         protected override void OnTextChanged(TextChangedEventArgs e)
         {
             base.OnTextChanged(e);
-            if (MyAdoner != null)
+            if (MyAdorner != null)
             {
                 if (string.IsNullOrEmpty(Text))
                 {
-                    MyAdoner.Visibility = Visibility.Visible;
+                    MyAdorner.Visibility = Visibility.Visible;
                 }
                 else
                 {
-                    MyAdoner.Visibility = Visibility.Hidden;
+                    MyAdorner.Visibility = Visibility.Hidden;
                 }
             }
         }
 
         protected void OnPlaceholderPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
-            if (MyAdoner != null)
+            if (MyAdorner != null)
             {
-                MyAdoner.SetPlaceholderText((string)e.NewValue);
+                MyAdorner.SetPlaceholderText((string)e.NewValue);
             }
         }
     }

@@ -1,7 +1,4 @@
-using System.Text;
-using System.Resources;
 using System.Reflection;
-using EcoChange.Properties;
 
 namespace EcoChange
 {
@@ -9,9 +6,9 @@ namespace EcoChange
     {
         public static string get(string key)
         {
-            var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            var locale = new System.Resources.ResourceManager(assembly.GetName().Name + ".Properties.Resources", assembly);
-            return locale.GetString(key);
+            var assembly = Assembly.GetExecutingAssembly();
+            var resourceManager = new System.Resources.ResourceManager(assembly.GetName().Name + ".Properties.Resources", assembly);
+            return resourceManager.GetString(key);
         }
     }
 }

@@ -379,8 +379,7 @@ namespace EcoChangeStart
                 try
                 {
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(param.CodeBase + "/jre/jre-min.zip");
-                    var requestCachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
-                    request.CachePolicy = requestCachePolicy;
+                    request.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
                     if (null != webproxy)
                     {
                         request.Proxy = webproxy;
@@ -413,16 +412,16 @@ namespace EcoChangeStart
 
             if (hasReDownload)
             {
-                WebClient wc1 = new WebClient();
+                WebClient webClient = new WebClient();
                 if (null != webproxy)
                 {
-                    wc1.Proxy = webproxy;
+                    webClient.Proxy = webproxy;
                 }
-                wc1.Encoding = System.Text.Encoding.UTF8;
+                webClient.Encoding = System.Text.Encoding.UTF8;
 
-                wc1.DownloadProgressChanged += new DownloadProgressChangedEventHandler(
+                webClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(
                     DownloadProgressCallback);
-                wc1.DownloadFileCompleted += new AsyncCompletedEventHandler(
+                webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(
                     DownloadCompletedCallback);
                 if (Directory.Exists(jrePath))
                 {
@@ -432,7 +431,7 @@ namespace EcoChangeStart
                 try
                 {
                     preDownload();
-                    wc1.DownloadFileAsync(
+                    webClient.DownloadFileAsync(
                         new Uri(param.CodeBase + @"/jre/jre-min.zip"),
                         stCurrentDir + @"jre-min.zip"
                         );
@@ -489,17 +488,16 @@ namespace EcoChangeStart
                 }
             }
 
-            WebClient wc1 = new WebClient();
-            var requestCachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
-            wc1.CachePolicy = requestCachePolicy;
+            WebClient webClient = new WebClient();
+            webClient.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
             var webproxy = CreateWebProxy(param);
             if (null != webproxy)
             {
-                wc1.Proxy = webproxy;
+                webClient.Proxy = webproxy;
             }
-            wc1.DownloadProgressChanged += new DownloadProgressChangedEventHandler(
+            webClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(
                     DownloadProgressCallback);
-            wc1.DownloadFileCompleted += new AsyncCompletedEventHandler(
+            webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(
                 DownloadCompletedCallback);
 
             List<string> downloadList = new List<string>();
@@ -510,16 +508,16 @@ namespace EcoChangeStart
             List<string> latestlibList = new List<string>();
 
             //クライアント用clientLibsをダウンロード
-            XDocument target = XDocument.Parse(wc1.DownloadString(param.CodeBase + @"/" + param.LibAction));
+            XDocument target = XDocument.Parse(webClient.DownloadString(param.CodeBase + @"/" + param.LibAction));
             XElement clientLibs = target.Element("ClientLibs");
             //Libの要素を列挙
-            foreach (XElement LibElem in clientLibs.Elements("ClientLib"))
+            foreach (XElement libElem in clientLibs.Elements("ClientLib"))
             {
 
-                XElement path = LibElem.Element("Path");
-                XElement lastModified = LibElem.Element("LastModified");
-                XElement fileSize = LibElem.Element("FileSize");
-                XElement fileHash = LibElem.Element("FileHash");
+                XElement path = libElem.Element("Path");
+                XElement lastModified = libElem.Element("LastModified");
+                XElement fileSize = libElem.Element("FileSize");
+                XElement fileHash = libElem.Element("FileHash");
 
                 long iFileSize = -1;
                 string stFileHash = "";
@@ -576,7 +574,7 @@ namespace EcoChangeStart
                 }
             }
 
-            if (0 < (downloadList.Count))
+            if (0 < downloadList.Count)
             {
                 Console.WriteLine(EcoChange.ResourceManager.get("DOWNLOAD_LATEST_MODULES"));
             }
@@ -585,9 +583,9 @@ namespace EcoChangeStart
             foreach (string str in downloadList)
             {
 
-                Console.WriteLine("[" + string.Format("{0, 5}", (i) + "/" + downloadList.Count) + "]  " + str);
+                Console.WriteLine("[" + string.Format("{0, 5}", i + "/" + downloadList.Count) + "]  " + str);
                 preDownload();
-                wc1.DownloadFileAsync(new Uri(param.CodeBase + srcList[i - 1]), destList[i - 1], destList[i - 1]);
+                webClient.DownloadFileAsync(new Uri(param.CodeBase + srcList[i - 1]), destList[i - 1], destList[i - 1]);
                 waitDownload();
                 // If file size is set, check it.
                 long checkFileSize = fileSizeList[i - 1];
@@ -611,13 +609,13 @@ namespace EcoChangeStart
                 i++;
             }
 
-            wc1.Dispose();
+            webClient.Dispose();
 
             // Move unnecessary lib
-            string[] fs = Directory.GetFiles(libPath, @"*", SearchOption.TopDirectoryOnly);
-            foreach (string finfo in fs)
+            string[] libFiles = Directory.GetFiles(libPath, @"*", SearchOption.TopDirectoryOnly);
+            foreach (string libFile in libFiles)
             {
-                string fileName = Path.GetFileName(finfo);
+                string fileName = Path.GetFileName(libFile);
                 if (!latestlibList.Contains(fileName))
                 {
                     WriteConsoleWithDebug("Evacuate " + fileName + " because it is unnecessary");
@@ -631,7 +629,7 @@ namespace EcoChangeStart
                     {
                         System.IO.File.Delete(oldLibPath + @"\" + fileName);
                     }
-                    System.IO.File.Move(finfo, oldLibPath + @"\" + fileName);
+                    System.IO.File.Move(libFile, oldLibPath + @"\" + fileName);
                     WriteConsoleWithDebug("Evacuated " + fileName);
                 }
             }

@@ -234,18 +234,18 @@ namespace EcoChangeStart
 		//homeKeyUp
 		private void home_path_KeyUp(object sender, KeyEventArgs e)
 		{
-			string tmp = this.home_path_text.Text;
+			string homePath = this.home_path_text.Text;
 			// For C:\apps a backslash is appended, giving C:\apps\ plus DEFAULT_JRE_PATH, and an
 			// empty box gives DEFAULT_JRE_PATH alone. Every key release overwrites any Java path
 			// typed by hand.
-			if (0 < tmp.Length)
+			if (0 < homePath.Length)
 			{
-				string key = tmp.Substring(tmp.Length - 1, 1);
-				if (!key.Equals("\\") && !key.Equals("/"))
+				string lastChar = homePath.Substring(homePath.Length - 1, 1);
+				if (!lastChar.Equals("\\") && !lastChar.Equals("/"))
 				{
-					tmp += @"\";
+					homePath += @"\";
 				}
-				this.java_path_text.Text = tmp + ProgramConst.DEFAULT_JRE_PATH;
+				this.java_path_text.Text = homePath + ProgramConst.DEFAULT_JRE_PATH;
 			}
 			else
 			{

@@ -8,10 +8,10 @@ namespace EcoChange
         private string filePath;
 
         [DllImport("kernel32.dll", EntryPoint = "GetPrivateProfileString")]
-        static extern int GetPrivateProfileString(string lpApplicationName, string lpKeyName, string lpDefault, StringBuilder lpReturnedstring, int nSize, string lpFileName);
+        static extern int GetPrivateProfileString(string lpApplicationName, string lpKeyName, string lpDefault, StringBuilder lpReturnedString, int nSize, string lpFileName);
 
         [DllImport("kernel32.dll", EntryPoint = "WritePrivateProfileString")]
-        static extern int WritePrivateProfileString(string lpApplicationName, string lpKeyName, string lpstring, string lpFileName);
+        static extern int WritePrivateProfileString(string lpApplicationName, string lpKeyName, string lpString, string lpFileName);
 
         public IniFile(string filePath)
         {
